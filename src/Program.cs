@@ -35,8 +35,8 @@ class DecodeLogs
 		
 		string workingDir = "";
 
-		// An argument that is neither a file nor a folder leaves workingDir empty, so paths
-		// resolve against the current directory.
+		// An argument that is neither a file nor a folder, or a bare file name, leaves workingDir
+		// empty, which then stands for the current directory.
 		if (args.Length != 0)
 		{
 			if(File.Exists(args[0])){
@@ -51,6 +51,7 @@ class DecodeLogs
 		{
 			workingDir = Environment.CurrentDirectory;
 		}
+		if (string.IsNullOrEmpty(workingDir)) workingDir = Environment.CurrentDirectory;
 
 		// generate additional folders to the system user path
 		UserFolder = Path.Combine(UserFolder, "TelvaVio"); // directory name => Assembly name
