@@ -328,13 +328,12 @@ class DecodeLogs
 	}
 
 	/// <summary>
-	/// Async void cannot be awaited, so the caller continues without waiting for the write to
-	/// finish.
+	/// Appends a line to the key store; a write error reaches the caller.
 	/// </summary>
-	private static async void AppendKey(string keyPath, string line)
+	private static void AppendKey(string keyPath, string line)
 	{
 		using var writer = new StreamWriter(keyPath, true);
-		await writer.WriteAsync(line);
+		writer.Write(line);
 	}
 
 	/// <summary>
