@@ -1,19 +1,7 @@
-using System.Collections.Concurrent;
 using System.Globalization;
-using System.Threading.Channels;
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
-
-using File = System.IO.File;
-using Directory = System.IO.Directory;
-using Path = System.IO.Path;
-using FileInfo = System.IO.FileInfo;
-using FileMode = System.IO.FileMode;
-using Encoding = System.Text.Encoding;
-using Environment = System.Environment;
-using BinaryReader = System.IO.BinaryReader;
-using BinaryWriter = System.IO.BinaryWriter;
 
 
 class DecodeLogs
