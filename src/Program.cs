@@ -284,7 +284,7 @@ class DecodeLogs
 			// Upper-casing lets hashes match Keys regardless of case; a valid line is "HASH
 			// K0:K1:K2:K3", one space, eight-character hash, four hex words.
 			string[] splitStr = line.ToUpper().Split( ' ');
-			if (splitStr.Length == 0 || splitStr.Length != 2 || splitStr[0].Length != 8)
+			if (splitStr.Length != 2 || splitStr[0].Length != 8)
 			{
 				Console.WriteLine($"  keys file {keysPath}: wrong line '{line}'");
 				continue;
